@@ -243,7 +243,7 @@ namespace Welmelio.PegasusFirmwareReprogrammer
       errorDll = (Int32)((errorBits >> ErrorDllShift) & DllMask);
       // The IAP shift is zero, so this is masked directly. The 12-bit field holds values up to
       // 4095, which covers the codes from 256 upward.
-      errorIapFirmware = (Int32)((errorBits & IapFirmwareMask));
+      errorIapFirmware = (Int32)(errorBits & IapFirmwareMask);
 
       Console.WriteLine();
       Console.WriteLine("Version After");
@@ -302,7 +302,7 @@ namespace Welmelio.PegasusFirmwareReprogrammer
 
       // Only EndProgram with both error fields clear counts as success. Any other pattern is
       // returned as the exit code.
-      if (errorBits == (UInt32)0x80000)
+      if (errorBits == 0x80000)
       {
         return 0;
       }
@@ -346,7 +346,7 @@ namespace Welmelio.PegasusFirmwareReprogrammer
         return new Version((Int32)((backValue >> 24) & 0xff),
                            (Int32)((backValue >> 16) & 0xff),
                            (Int32)((backValue >> 8) & 0xff),
-                           (Int32)((backValue) & 0xff));
+                           (Int32)(backValue & 0xff));
       }
 
       // An empty version is returned when the command fails. It cannot form a date, so the caller
@@ -360,7 +360,7 @@ namespace Welmelio.PegasusFirmwareReprogrammer
       UInt32 backValue;
 
       // The reset reply and status are ignored.
-      ProgrammerDll.UsbSendCommand((byte)Command.Reset, (UInt16)0, out backValue);
+      ProgrammerDll.UsbSendCommand((byte)Command.Reset, 0, out backValue);
     }
 
 
