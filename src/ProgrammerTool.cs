@@ -369,14 +369,12 @@ namespace Welmelio.PegasusFirmwareReprogrammer
       // The major byte's high nibble is the year offset from 2000 and its low nibble is the month.
       // Minor, build and revision are the day, hour and minute. For example, a major of 0x13 gives
       // March 2001. Out-of-range parts throw, and the caller catches that.
-      DateTime returnTime = new DateTime(2000 + ((toConvert.Major >> 4) & 0xf),
-                                         (toConvert.Major & 0xf),
-                                         toConvert.Minor,
-                                         toConvert.Build,
-                                         toConvert.Revision,
-                                         0);
-
-      return returnTime;
+      return new DateTime(2000 + ((toConvert.Major >> 4) & 0xf),
+                          (toConvert.Major & 0xf),
+                          toConvert.Minor,
+                          toConvert.Build,
+                          toConvert.Revision,
+                          0);
     }
 
 
@@ -384,15 +382,11 @@ namespace Welmelio.PegasusFirmwareReprogrammer
     {
       Version actualVersion = GetVersion(toConvert);
 
-      DateTime actualTime;
       String returnString = "";
-
-      actualTime = DateTime.Now;
 
       try
       {
-        actualTime = VersionToDateTime(actualVersion);
-        returnString = actualTime.ToString();
+        returnString = VersionToDateTime(actualVersion).ToString();
       }
       catch (ArgumentOutOfRangeException)
       {
