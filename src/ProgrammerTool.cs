@@ -187,7 +187,7 @@ namespace Welmelio.PegasusFirmwareReprogrammer
           streamReader.Close();
         }
       }
-      catch (System.IO.IOException exception)
+      catch (IOException exception)
       {
         Console.WriteLine("*Error* : IO Error: " + exception.Message);
         return -1;
@@ -204,7 +204,7 @@ namespace Welmelio.PegasusFirmwareReprogrammer
         Console.WriteLine("*Warning* : Pegasus error when rebooting: "
           + exception.Message);
       }
-      catch (System.TypeInitializationException exception)
+      catch (TypeInitializationException exception)
       {
         if (exception.InnerException is PegasusException)
         {
